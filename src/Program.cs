@@ -1,0 +1,13 @@
+using System;
+
+namespace CyvoZa
+{
+    internal static class Program
+    {
+        [STAThread]
+        private static void Main()
+        {
+            DesktopApplication.Run();
+        }
+    }
+}
