@@ -68,11 +68,10 @@ namespace CyvoZa
                 Anchor = AnchorStyles.None
             };
             retry.FlatAppearance.BorderSize = 0;
-            retry.Click += delegate {
+            retry.Click += async delegate {
                 HideError();
-                // If initialisation never produced a CoreWebView2, retry only hides the panel and
-                // leaves an empty browser.
                 if (browser.CoreWebView2 != null) browser.CoreWebView2.Reload();
+                else await InitializeBrowserAsync();
             };
 
             Panel retryHost = new Panel { Dock = DockStyle.Fill };

@@ -53,6 +53,11 @@ namespace CyvoZa.Tests
                 .Invoke(ShownPage, new object[] { new LinkLabelLinkClickedEventArgs(link) });
         }
 
+        private void Retry()
+        {
+            ErrorPanel.Controls.OfType<Panel>().Single().Controls.OfType<Button>().Single().PerformClick();
+        }
+
         [Fact]
         public void StartLoadsTheAppPageFromTheDataDir()
         {
@@ -123,6 +128,22 @@ namespace CyvoZa.Tests
             Assert.True(ErrorPanel.Visible);
             Assert.Equal("No se pudo cargar Welroro 48 Clientes. Pulsa Reintentar conexión.", ErrorText);
             Browser.CoreWebView2.Navigate("https://app.welroro48.local/index.html");
+            Assert.False(ErrorPanel.Visible);
+        }
+
+        [Fact]
+        public void RetryStartsAgainOrReloadsThePage()
+        {
+            Start();
+            Page("index.html", "<a href=\"falta.html\">Falta</a>");
+            Retry();
+            Assert.Contains("Falta", ShownPage.Text);
+            Assert.False(ErrorPanel.Visible);
+
+            Click("Falta");
+            Page("falta.html", "<h1>Ahora</h1>");
+            Retry();
+            Assert.Contains("Ahora", ShownPage.Text);
             Assert.False(ErrorPanel.Visible);
         }
     }
