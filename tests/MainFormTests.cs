@@ -29,7 +29,7 @@ namespace CyvoZa.Tests
 
         private WebView2 Browser => form.Controls.OfType<WebView2>().Single();
         private Panel ErrorPanel => form.Controls.OfType<Panel>().Single();
-        private LinkLabel ShownPage => Browser.Controls.OfType<LinkLabel>().Single();
+        private Label ShownPage => Browser.Controls.OfType<Label>().Single();
         private string ErrorText => ErrorPanel.Controls.OfType<Label>().Single().Text;
 
         private void Page(string name, string html)
@@ -48,9 +48,10 @@ namespace CyvoZa.Tests
 
         private void Click(string label)
         {
-            LinkLabel.Link link = ShownPage.Links.Cast<LinkLabel.Link>().Single(l => ShownPage.Text.Substring(l.Start, l.Length) == label);
+            LinkLabel page = (LinkLabel)ShownPage;
+            LinkLabel.Link link = page.Links.Cast<LinkLabel.Link>().Single(l => page.Text.Substring(l.Start, l.Length) == label);
             typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(ShownPage, new object[] { new LinkLabelLinkClickedEventArgs(link) });
+                .Invoke(page, new object[] { new LinkLabelLinkClickedEventArgs(link) });
         }
 
         private void Retry()

@@ -24,8 +24,8 @@ namespace Microsoft.Web.WebView2.WinForms
             return Task.CompletedTask;
         }
 
-        // Each page gets a new LinkLabel: Mono's LinkLabel keeps the index of its focused link when
-        // its links change, and fails on the next focus change.
+        // Each page gets a new label, a LinkLabel only when it has links: Mono's LinkLabel keeps the
+        // index of its focused link when its links change, and fails on mouse moves when it has none.
         internal void Show(string html)
         {
             html = Regex.Replace(html, @"<(head|script)\b.*?</\1>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
@@ -41,10 +41,18 @@ namespace Microsoft.Web.WebView2.WinForms
                 last = a.Index + a.Length;
             }
             text.Append(PlainText(html.Substring(last)));
-            LinkLabel page = new LinkLabel { Dock = DockStyle.Fill, BackColor = System.Drawing.Color.White, Text = text.ToString() };
-            page.Links.Clear();
-            links.ForEach(link => page.Links.Add(link));
-            page.LinkClicked += (sender, e) => CoreWebView2.Follow((string)e.Link.LinkData);
+            Label page = links.Count == 0 ? new Label() : new LinkLabel();
+            page.Dock = DockStyle.Fill;
+            page.BackColor = System.Drawing.Color.White;
+            page.UseMnemonic = false;
+            page.Text = text.ToString();
+            LinkLabel linked = page as LinkLabel;
+            if (linked != null)
+            {
+                linked.Links.Clear();
+                links.ForEach(link => linked.Links.Add(link));
+                linked.LinkClicked += (sender, e) => CoreWebView2.Follow((string)e.Link.LinkData);
+            }
             Controls.Clear();
             Controls.Add(page);
         }
