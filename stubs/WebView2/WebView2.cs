@@ -68,6 +68,8 @@ namespace Microsoft.Web.WebView2.Core
 {
     public enum CoreWebView2HostResourceAccessKind { Deny, Allow, DenyCors }
 
+    public enum CoreWebView2WebErrorStatus { Unknown, OperationCanceled }
+
     public class WebView2RuntimeNotFoundException : Exception
     {
         public WebView2RuntimeNotFoundException(string message) : base(message) { }
@@ -106,6 +108,7 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
         public bool IsSuccess { get; internal set; }
+        public CoreWebView2WebErrorStatus WebErrorStatus { get; internal set; }
     }
 
     public class CoreWebView2NewWindowRequestedEventArgs : EventArgs
@@ -138,7 +141,12 @@ namespace Microsoft.Web.WebView2.Core
         {
             CoreWebView2NavigationStartingEventArgs starting = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
             NavigationStarting?.Invoke(this, starting);
-            if (starting.Cancel) return;
+            if (starting.Cancel)
+            {
+                // As the runtime does, a cancelled navigation completes unsuccessfully.
+                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { WebErrorStatus = CoreWebView2WebErrorStatus.OperationCanceled });
+                return;
+            }
             address = new Uri(uri);
             string folder;
             string file = folders.TryGetValue(address.Host, out folder)
