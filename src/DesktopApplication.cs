@@ -187,6 +187,11 @@ namespace CyvoZa
                 HideError();
                 return;
             }
+            // A navigation that OnNavigationStarting cancelled leaves the current page in place.
+            if (args.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled)
+            {
+                return;
+            }
             ShowError("No se pudo cargar Welroro 48 Clientes. Pulsa Reintentar conexión.");
         }
 

@@ -104,6 +104,7 @@ namespace CyvoZa.Tests
 
             Click("Fuera");
             Assert.Contains("Fuera", ShownPage.Text);
+            Assert.False(ErrorPanel.Visible);
             Click("Dos");
             Assert.Contains("Segunda", ShownPage.Text);
         }
